@@ -1,0 +1,9 @@
+namespace BELBELIO.Common
+{
+    /// <summary>
+    /// Declares no members.
+    /// </summary>
+    class AppSpecific
+    {
+    }
+}
