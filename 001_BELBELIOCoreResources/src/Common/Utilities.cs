@@ -61,7 +61,10 @@ namespace BELBELIO.Core.Resources.Common
         /// </summary>
         private static readonly ConditionalWeakTable<Assembly, Dictionary<string, HashSet<string>>> ResourcePathsByAssembly = new();
 
-        public static FileInfo get_exeFileInfo()
+        public static FileInfo exeFileInfo => ResolveExeFileInfo();
+        public static string exeFilePath => exeFileInfo.DirectoryName ?? string.Empty;
+
+        private static FileInfo ResolveExeFileInfo()
         {
             var processPath = Environment.ProcessPath ?? string.Empty;
             var processName = Path.GetFileNameWithoutExtension(processPath);
@@ -78,9 +81,6 @@ namespace BELBELIO.Core.Resources.Common
 
             return new FileInfo(processPath);
         }
-
-        public static string get_exeFilePath()
-            => get_exeFileInfo().DirectoryName ?? string.Empty;
 
         public static string ResolveAppBaseDirectory()
             => AppContext.BaseDirectory;

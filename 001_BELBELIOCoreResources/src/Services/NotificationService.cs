@@ -226,11 +226,12 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Null text returns Invalid. Text is trimmed before it is logged. The in-memory log is
         /// updated before handlers run, so a Failed result from a throwing handler still leaves the
-        /// entry logged.
+        /// entry logged. An assertion (a failure that should not happen) is raised as AlertError.
         /// </summary>
-        public ServiceResult<AlertObject?> Raise(string text, AlertLevel level = AlertLevel.General, string title = "BELBELIO Alert", object? data = null, bool showToast = false, bool writeLogFile = true)
+        public ServiceResult<AlertObject?> Raise(string text, AlertLevel level = AlertLevel.General, string title = "BELBELIO Alert", object? data = null, bool showToast = false, bool writeLogFile = true, bool isAssertion = false)
         {
             if (text is null) return new ServiceResult<AlertObject?>(ResultStatus.Invalid, null, "Notification text is required.");
+            if (isAssertion) level = AlertLevel.AlertError;
 
             try
             {

@@ -1,4 +1,5 @@
 using BELBELIO.Core.Resources.Common;
+using BELBELIO.Core.Resources.Models;
 using System.Diagnostics;
 using System.Reflection;
 using System.Windows.Threading;
@@ -7,11 +8,12 @@ namespace BELBELIO.Core.Resources.Services
 {
     public class PluginManager
     {
-        public static async Task<List<PluginMetadata>> DiscoverAsync(string? customFolderPath = null, Dispatcher? uiDispatcher = null)
+        public static async Task<ServiceResult<List<PluginMetadata>>> DiscoverAsync(string? customFolderPath = null, Dispatcher? uiDispatcher = null)
         {
             // Runs the scan on a thread-pool thread so the caller is not blocked during assembly
             // loading.
-            return await Task.Run(() => Discover(customFolderPath, uiDispatcher));
+            var plugins = await Task.Run(() => Discover(customFolderPath, uiDispatcher));
+            return new(ResultStatus.Success, plugins, $"Discovered {plugins.Count} plugin(s).");
         }
 
         private static List<PluginMetadata> Discover(string? customFolderPath = null, Dispatcher? uiDispatcher = null)

@@ -3,6 +3,7 @@ using System.Linq;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
+using BELBELIO.Core.Resources.Models;
 
 namespace BELBELIO.Core.Resources.Services
 {
@@ -87,7 +88,7 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Loads the plugin configuration. If the file does not exist, it is created.
         /// </summary>
-        public SettingsResult<JsonObject> GetSettings()
+        public ServiceResult<JsonObject> GetSettings()
         {
             if (!File.Exists(_settingsFilePath))
             {
@@ -96,7 +97,7 @@ namespace BELBELIO.Core.Resources.Services
                     // A missing file is created as an empty object and returned as Success, not
                     // Missing.
                     File.WriteAllText(_settingsFilePath, "{}");
-                    return new SettingsResult<JsonObject>(new JsonObject(), SettingsResultStatus.Success);
+                    return new ServiceResult<JsonObject>(ResultStatus.Success, new JsonObject(), "Created the plugin settings file.");
                 }
                 catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
                 {
@@ -112,7 +113,7 @@ namespace BELBELIO.Core.Resources.Services
                 var configuration = JsonNode.Parse(json) as JsonObject;
                 return configuration is null
                     ? LogFailure<JsonObject>("The plugin settings file does not contain a JSON object.")
-                    : new SettingsResult<JsonObject>(configuration, SettingsResultStatus.Success);
+                    : new ServiceResult<JsonObject>(ResultStatus.Success, configuration, "Loaded the plugin settings.");
             }
             catch (JsonException ex)
             {
@@ -127,7 +128,7 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Reads and converts a setting value for the supplied key.
         /// </summary>
-        public SettingsResult<T> Get<T>(JsonObject config, string key)
+        public ServiceResult<T> Get<T>(JsonObject config, string key)
         {
             if (config is null)
             {
@@ -142,7 +143,7 @@ namespace BELBELIO.Core.Resources.Services
             // A key whose value is JSON null is reported as Missing, the same as an absent key.
             if (!config.TryGetPropertyValue(key, out var node) || node is null)
             {
-                return new SettingsResult<T>(default, SettingsResultStatus.Missing);
+                return new ServiceResult<T>(ResultStatus.Missing, default!, $"The setting '{key}' was not found.");
             }
 
             try
@@ -150,7 +151,7 @@ namespace BELBELIO.Core.Resources.Services
                 // PropertyNameCaseInsensitive applies to property names inside the value; the key
                 // lookup above uses the JsonObject's own comparison.
                 var value = node.Deserialize<T>(JsonOptions);
-                return new SettingsResult<T>(value, SettingsResultStatus.Success);
+                return new ServiceResult<T>(ResultStatus.Success, value!, $"Read the setting '{key}'.");
             }
             catch (JsonException ex)
             {
@@ -165,7 +166,7 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Sets a setting value for the given key. Values are converted to JSON nodes automatically.
         /// </summary>
-        public SettingsResult Set<T>(JsonObject config, string key, T value)
+        public ServiceResult<object?> Set<T>(JsonObject config, string key, T value)
         {
             if (config is null)
             {
@@ -182,7 +183,7 @@ namespace BELBELIO.Core.Resources.Services
                 // Changes only the in-memory object; call Save to persist it. A null value is
                 // stored as JSON null, which Get then reports as Missing.
                 config[key] = JsonSerializer.SerializeToNode(value, JsonOptions);
-                return new SettingsResult(SettingsResultStatus.Success);
+                return new ServiceResult<object?>(ResultStatus.Success, null, $"Set the setting '{key}'.");
             }
             catch (Exception ex) when (ex is JsonException or NotSupportedException)
             {
@@ -193,7 +194,7 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Removes a single setting by its key.
         /// </summary>
-        public SettingsResult Remove(JsonObject config, string key)
+        public ServiceResult<object?> Remove(JsonObject config, string key)
         {
             if (config is null)
             {
@@ -207,14 +208,14 @@ namespace BELBELIO.Core.Resources.Services
 
             var removed = config.Remove(key);
             return removed
-                ? new SettingsResult(SettingsResultStatus.Success)
-                : new SettingsResult(SettingsResultStatus.Missing);
+                ? new ServiceResult<object?>(ResultStatus.Success, null, $"Removed the setting '{key}'.")
+                : new ServiceResult<object?>(ResultStatus.Missing, null, $"The setting '{key}' was not found.");
         }
 
         /// <summary>
         /// Saves the config to file
         /// </summary>
-        public SettingsResult Save(JsonObject config)
+        public ServiceResult<object?> Save(JsonObject config)
         {
             if (config is null)
             {
@@ -241,7 +242,7 @@ namespace BELBELIO.Core.Resources.Services
                     File.Move(temporaryFilePath, _settingsFilePath);
                 }
 
-                return new SettingsResult(SettingsResultStatus.Success);
+                return new ServiceResult<object?>(ResultStatus.Success, null, "Saved the plugin settings file.");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or JsonException)
             {
@@ -260,25 +261,25 @@ namespace BELBELIO.Core.Resources.Services
 
         private static bool IsValidKey(string? key) => !string.IsNullOrWhiteSpace(key);
 
-        private static SettingsResult Invalid(string message) =>
-            new(SettingsResultStatus.Invalid, message);
+        private static ServiceResult<object?> Invalid(string message) =>
+            new(ResultStatus.Invalid, null, message);
 
-        private static SettingsResult<T> Invalid<T>(string message) =>
-            new(default, SettingsResultStatus.Invalid, message);
+        private static ServiceResult<T> Invalid<T>(string message) =>
+            new(ResultStatus.Invalid, default!, message);
 
-        private static SettingsResult<T> LogFailure<T>(string message, Exception? exception = null)
+        private static ServiceResult<T> LogFailure<T>(string message, Exception? exception = null)
         {
             LogFailure(message, exception);
-            return new SettingsResult<T>(default, SettingsResultStatus.Failed, message);
+            return new ServiceResult<T>(ResultStatus.Failed, default!, message);
         }
 
-        private static SettingsResult LogFailure(string message, Exception? exception = null)
+        private static ServiceResult<object?> LogFailure(string message, Exception? exception = null)
         {
-            // The notification includes the exception text, but the returned ErrorMessage holds
+            // The notification includes the exception text, but the returned Message holds
             // only the plain message.
             var errorMessage = exception is null ? message : $"{message} {exception.Message}";
             NotificationService.Notifications.Raise(errorMessage, NotificationService.AlertLevel.GeneralError, "BELBELIO Alert", null, false, true);
-            return new SettingsResult(SettingsResultStatus.Failed, message);
+            return new ServiceResult<object?>(ResultStatus.Failed, null, message);
         }
 
         private static string SanitizeFileName(string? name)

@@ -105,6 +105,12 @@ namespace BELBELIO.Core.Resources.Services
             [JsonPropertyName("Theme")]
             public Theme Theme { get; set; } = null!;
         }
+
+        /// <summary>
+        /// Outcome of saving the current theme, so a caller can act only after a saved theme.
+        /// </summary>
+        public enum ThemeCatalogStatus { Success, Failed }
+        public readonly record struct ThemeCatalogResult(ThemeCatalogStatus Status, string Message);
         #endregion
 
         #region Fields
@@ -155,7 +161,7 @@ namespace BELBELIO.Core.Resources.Services
         public static void LoadTheme()
         {
             // This is the same folder and file name that SaveCurrentThemeAsync writes to.
-            string settingsDirPath = Path.Combine(Utilities.get_exeFilePath(), "Settings");
+            string settingsDirPath = Path.Combine(Utilities.exeFilePath, "Settings");
             string settingsFileName = GetThemeFileName();
             string settingsFilePath = Path.Combine(settingsDirPath, settingsFileName);
 
@@ -442,17 +448,17 @@ namespace BELBELIO.Core.Resources.Services
         /// <summary>
         /// Save CurrentTheme to the Settings folder in the application directory
         /// </summary>
-        public static async Task SaveCurrentThemeAsync()
+        public static async Task<ThemeCatalogResult> SaveCurrentThemeAsync()
         {
             if (CurrentTheme == null)
             {
                 Notifications.Raise("No theme loaded to save.");
-                return;
+                return new(ThemeCatalogStatus.Failed, "No theme loaded to save.");
             }
 
             try
             {
-                string settingsDirPath = Path.Combine(Utilities.get_exeFilePath(), "Settings");
+                string settingsDirPath = Path.Combine(Utilities.exeFilePath, "Settings");
                 string settingsFileName = GetThemeFileName();
                 string settingsFilePath = Path.Combine(settingsDirPath, settingsFileName);
 
@@ -472,10 +478,12 @@ namespace BELBELIO.Core.Resources.Services
 
                 await File.WriteAllTextAsync(settingsFilePath, json);
                 Notifications.Raise("Theme saved successfully.");
+                return new(ThemeCatalogStatus.Success, "Theme saved successfully.");
             }
             catch (Exception ex)
             {
                 Notifications.Raise($"Failed to save theme: {ex.Message}", AlertLevel.GeneralError, "Save Error");
+                return new(ThemeCatalogStatus.Failed, $"Failed to save theme: {ex.Message}");
             }
         }
         #endregion

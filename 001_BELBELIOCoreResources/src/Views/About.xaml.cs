@@ -3,7 +3,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BELBELIO.Core.Resources.Common;
-using BELBELIO.Core.Resources.Common.Methods;
 
 
 namespace BELBELIO.Core.Resources.Views;

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.Windows.Threading;
 using BELBELIO.Core.Resources.Common;
-using BELBELIO.Core.Resources.Common.TabSystem;
 
 namespace BELBELIO.Core.Resources.Views;
 

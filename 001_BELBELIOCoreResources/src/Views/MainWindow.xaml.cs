@@ -186,7 +186,7 @@ public partial class MainWindow : Window
         // AlertData shows inline only when it is not sent as a toast.
         if (alertObject.AlertData != null && alertObject.ShowToast == false)
         {
-            Notification_Stack.Children.Add(alertObject.AlertData);
+            Notification_Stack.Children.Add((UIElement)alertObject.AlertData);
         }
 
         // Set the notification scroller to the bottom

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using BELBELIO.Core.Resources.Common;
-using BELBELIO.Core.Resources.Common.TabSystem;
 
 namespace BELBELIO.Core.Resources.Views;
 

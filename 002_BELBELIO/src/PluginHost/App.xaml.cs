@@ -65,7 +65,7 @@ namespace BELBELIO.PluginHost
             SplashScreenWindow splashWindow = new SplashScreenWindow(splashLogo, splashBackground);
             splashWindow.Show();
 
-            var tabModule = new MainTabView();
+            var tabModule = new BELBELIO.Views.MainTabView();
             Utilities.MainWindow = new BELBELIO.Core.Resources.Views.MainWindow(tabModule, logoIcon, backgroundImage);
             // Plugin cleanup is tied to the main window closing.
             Utilities.MainWindow.Closed += (_, _) => tabModule.Cleanup();

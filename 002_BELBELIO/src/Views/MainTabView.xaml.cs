@@ -76,7 +76,7 @@ namespace BELBELIO.Views
         {
             try
             {
-                var tabs = await PluginLoader.LoadRootTabItemsAsync();
+                var tabs = await PluginLoader.LoadTabsAsync(Dispatcher, plugins);
                 var settingsResult = settingsService.GetSettings();
                 // Saved order and names apply only when settings load. Otherwise tabs keep their
                 // loaded order and headers. A missing key yields null data, which ApplySettings
@@ -92,10 +92,6 @@ namespace BELBELIO.Views
                     // TryAdd keeps the header ApplySettings recorded before renaming. It fills
                     // entries only for tabs ApplySettings did not visit.
                     defaultNames.TryAdd(tab, tab.Header?.ToString() ?? string.Empty);
-                    if (tab.Tag is PluginLoader.TabMetadata metadata)
-                    {
-                        plugins.Add(metadata.PluginMetadata);
-                    }
                 }
                 PluginTabs.ItemsSource = tabs;
                 ConfigureTabs(PluginTabs);
@@ -444,7 +440,7 @@ namespace BELBELIO.Views
             }
             var currentNames = settingsService.Get<Dictionary<string, string>>(current.Data, TabNamesSettingKey);
             if (currentNames.Status != BELBELIO.Core.Resources.Models.ResultStatus.Success &&
-                currentNames.Status != BELBELIO.Core.Resources.Models.ResultStatus.SettingsKeyNotFoundError)
+                currentNames.Status != BELBELIO.Core.Resources.Models.ResultStatus.Missing)
             {
                 return false;
             }

@@ -33,10 +33,10 @@ public partial class MainWindowSettingsControl : UserControl
 
         ServiceResult<bool> enabled = settingsService.Get<bool>(read.Data, HotkeyEnabledKey);
         ServiceResult<string> hotkey = settingsService.Get<string>(read.Data, HotkeyKey);
-        // Default status means the key is absent and falls back below. Any other failure leaves
+        // Missing status means the key is absent and falls back below. Any other failure leaves
         // the current registration untouched.
-        if (enabled.Status is not (ResultStatus.Success or ResultStatus.Default) ||
-            hotkey.Status is not (ResultStatus.Success or ResultStatus.Default))
+        if (enabled.Status is not (ResultStatus.Success or ResultStatus.Missing) ||
+            hotkey.Status is not (ResultStatus.Success or ResultStatus.Missing))
         {
             return;
         }
@@ -64,7 +64,7 @@ public partial class MainWindowSettingsControl : UserControl
         if (hostHotkeyId is int oldId)
         {
             ServiceResult<object> unregister = hotkeyManager.UnregisterGlobalHotKey(oldId);
-            if (unregister.Status is not (ResultStatus.Success or ResultStatus.Default))
+            if (unregister.Status is not (ResultStatus.Success or ResultStatus.Missing))
             {
                 ReportError(unregister.Message);
                 return;
@@ -139,13 +139,13 @@ public partial class MainWindowSettingsControl : UserControl
             return;
         }
 
-        // Blank text removes the key, so ApplySettings uses DefaultHotkey. Default status from
+        // Blank text removes the key, so ApplySettings uses DefaultHotkey. Missing status from
         // Remove is accepted below.
         ServiceResult<object> hotkeyResult = string.IsNullOrWhiteSpace(HotkeyTextBox.Text)
             ? settingsService.Remove(settings, HotkeyKey)
             : settingsService.Set<string>(settings, HotkeyKey, HotkeyTextBox.Text.Trim());
 
-        if (hotkeyResult.Status is not (ResultStatus.Success or ResultStatus.Default))
+        if (hotkeyResult.Status is not (ResultStatus.Success or ResultStatus.Missing))
         {
             ReportError(hotkeyResult.Message);
             return;
