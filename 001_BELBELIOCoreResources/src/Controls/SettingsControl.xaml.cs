@@ -37,6 +37,7 @@ public partial class SettingsControl : UserControl
             this._pluginTabs,
             SettingsRegistry.Registrations,
             "settings");
+        this.PluginSettings_EmptyMessage.Visibility = this.PluginSettings_TC.HasItems ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private void RefreshPluginHotkeyTabs()
@@ -46,6 +47,7 @@ public partial class SettingsControl : UserControl
             this._hotkeyTabs,
             SettingsRegistry.HotkeyRegistrations,
             "hotkeys");
+        this.Hotkeys_EmptyMessage.Visibility = this.Hotkeys_TC.HasItems ? Visibility.Collapsed : Visibility.Visible;
     }
 
     private static void RefreshPluginTabs(

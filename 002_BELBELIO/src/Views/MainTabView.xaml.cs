@@ -92,8 +92,9 @@ namespace BELBELIO.Views
                     // TryAdd keeps the header ApplySettings recorded before renaming. It fills
                     // entries only for tabs ApplySettings did not visit.
                     defaultNames.TryAdd(tab, tab.Header?.ToString() ?? string.Empty);
+                    // Items, not ItemsSource, so drag-and-drop can reorder them in place.
+                    PluginTabs.Items.Add(tab);
                 }
-                PluginTabs.ItemsSource = tabs;
                 ConfigureTabs(PluginTabs);
             }
             catch (Exception ex)

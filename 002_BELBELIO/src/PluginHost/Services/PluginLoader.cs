@@ -112,10 +112,12 @@ internal static class PluginLoader
     {
         try
         {
+            // Exceptions from Initialize or GetExtensionControl are caught below, and that plugin
+            // is skipped.
+            metadata.Instance.Initialize();
             string tabName = metadata.Instance is PluginBase pluginBase
                 ? pluginBase.TabName
                 : metadata.Instance.Name;
-            // Exceptions from GetExtensionControl are caught below, and that plugin is skipped.
             return new TabItem
             {
                 Header = string.IsNullOrWhiteSpace(tabName)
@@ -129,7 +131,7 @@ internal static class PluginLoader
         }
         catch (Exception exception)
         {
-            ReportPluginFailure(metadata, "control creation", exception);
+            ReportPluginFailure(metadata, "initialization or control creation", exception);
             return null;
         }
     }
