@@ -13,7 +13,7 @@ internal static class PluginLoader
     /// <summary>
     /// Shown by MainTabView in place of the tabs when loading them fails.
     /// </summary>
-    public static string ErrorMessage => "The plugin tabs could not be loaded. See the notifications and the log for details.";
+    public static string ErrorMessage => "The plugin tabs could not be loaded.";
 
     public static async Task<List<TabItem>> LoadTabsAsync(Dispatcher dispatcher, List<PluginMetadata> plugins)
     {
