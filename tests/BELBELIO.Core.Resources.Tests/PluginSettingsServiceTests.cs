@@ -63,7 +63,8 @@ public sealed class PluginSettingsServiceTests : IDisposable
         Assert.Equal(ResultStatus.Missing, service.Get<string>(settings, "MainFormHotkey").Status);
         Assert.Equal(ResultStatus.Missing, service.Remove(settings, "MainFormHotkey").Status);
         service.Save(settings);
-        Assert.Equal(ResultStatus.Missing, NewService().Get<string>(Load(NewService()), "MainFormHotkey").Status);
+        var reader = NewService();
+        Assert.Equal(ResultStatus.Missing, reader.Get<string>(Load(reader), "MainFormHotkey").Status);
 
         Assert.Equal(ResultStatus.Invalid, service.Get<string>(settings, " ").Status);
         Assert.Equal(ResultStatus.Invalid, service.Set(settings, "", "value").Status);
