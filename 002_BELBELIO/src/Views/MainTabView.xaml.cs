@@ -70,10 +70,13 @@ namespace BELBELIO.Views
 
         /// <summary>
         /// This is an async void event handler, so every failure must be caught here or it escapes
-        /// to the dispatcher.
+        /// to the dispatcher. The main window navigates back to this same instance after the
+        /// settings screen, so Loaded fires again; unsubscribing on entry loads the plugins and
+        /// their tabs only once.
         /// </summary>
         private async void MainTabView_Loaded(object sender, RoutedEventArgs e)
         {
+            Loaded -= MainTabView_Loaded;
             try
             {
                 var tabs = await PluginLoader.LoadTabsAsync(Dispatcher, plugins);
@@ -99,9 +102,6 @@ namespace BELBELIO.Views
             }
             catch (Exception ex)
             {
-                // Unsubscribing stops a later Loaded event from retrying the load after the error
-                // text has replaced the content.
-                Loaded -= MainTabView_Loaded;
                 PluginTabs.Visibility = Visibility.Collapsed;
                 PluginTabs.ItemsSource = null;
                 Content = new TextBlock
