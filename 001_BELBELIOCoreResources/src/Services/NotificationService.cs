@@ -31,6 +31,10 @@ namespace BELBELIO.Core.Resources.Services
         /// </summary>
         private const int FileWriteTimeoutMs = 30000;
         private const int FileWriteRetryDelayMs = 1000;
+        /// <summary>
+        /// Windows may show the balloon for a time of its own choosing instead.
+        /// </summary>
+        private const int ToastTimeoutMs = 5000;
         private readonly StringBuilder _logBuffer = new StringBuilder();
         private readonly object _logLock = new object();
         private const string DefaultAlertTitle = "BELBELIO Alert";
@@ -219,8 +223,36 @@ namespace BELBELIO.Core.Resources.Services
 
             return stackPanel;
         }
+        /// <summary>
+        /// Shows the alert in a balloon tip from a tray icon that is removed again once the balloon
+        /// is closed or clicked. Like the handlers in Raise, it is built on the UI thread when
+        /// there is one. ShowBalloonTip refuses empty text, so an alert with none shows nothing.
+        /// </summary>
         private static void ShowWindowsToast(AlertObject alert)
         {
+            if (string.IsNullOrEmpty(alert.AlertText)) return;
+
+            Action showToast = () =>
+            {
+                var notifyIcon = new System.Windows.Forms.NotifyIcon
+                {
+                    Icon = System.Drawing.SystemIcons.Information,
+                    Visible = true
+                };
+                notifyIcon.BalloonTipClosed += (_, _) => notifyIcon.Dispose();
+                notifyIcon.BalloonTipClicked += (_, _) => notifyIcon.Dispose();
+                notifyIcon.ShowBalloonTip(ToastTimeoutMs, alert.Title ?? string.Empty, alert.AlertText, System.Windows.Forms.ToolTipIcon.None);
+            };
+
+            var dispatcher = System.Windows.Application.Current?.Dispatcher;
+            if (dispatcher != null && !dispatcher.CheckAccess())
+            {
+                dispatcher.Invoke(showToast);
+            }
+            else
+            {
+                showToast();
+            }
         }
 
         /// <summary>
