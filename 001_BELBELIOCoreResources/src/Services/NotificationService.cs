@@ -232,7 +232,7 @@ namespace BELBELIO.Core.Resources.Services
         {
             if (string.IsNullOrEmpty(alert.AlertText)) return;
 
-            Action showToast = () =>
+            InvokeOnUiThread(() =>
             {
                 var notifyIcon = new System.Windows.Forms.NotifyIcon
                 {
@@ -242,16 +242,23 @@ namespace BELBELIO.Core.Resources.Services
                 notifyIcon.BalloonTipClosed += (_, _) => notifyIcon.Dispose();
                 notifyIcon.BalloonTipClicked += (_, _) => notifyIcon.Dispose();
                 notifyIcon.ShowBalloonTip(ToastTimeoutMs, alert.Title ?? string.Empty, alert.AlertText, System.Windows.Forms.ToolTipIcon.None);
-            };
+            });
+        }
 
+        /// <summary>
+        /// The caller blocks until the action finishes on the UI thread. With no Application, the
+        /// action runs on the caller's thread.
+        /// </summary>
+        private static void InvokeOnUiThread(Action action)
+        {
             var dispatcher = System.Windows.Application.Current?.Dispatcher;
             if (dispatcher != null && !dispatcher.CheckAccess())
             {
-                dispatcher.Invoke(showToast);
+                dispatcher.Invoke(action);
             }
             else
             {
-                showToast();
+                action();
             }
         }
 
@@ -284,17 +291,7 @@ namespace BELBELIO.Core.Resources.Services
                         handlers(this, new AlertEventArgs { AlertObject = alert, DisplayControl = displayControl });
                     };
 
-                    var dispatcher = System.Windows.Application.Current?.Dispatcher;
-                    // The caller blocks until the handlers finish on the UI thread. With no
-                    // Application, handlers run on the caller's thread.
-                    if (dispatcher != null && !dispatcher.CheckAccess())
-                    {
-                        dispatcher.Invoke(raiseEvent);
-                    }
-                    else
-                    {
-                        raiseEvent();
-                    }
+                    InvokeOnUiThread(raiseEvent);
                 }
 
                 // Success does not mean the file was written, since that finishes later.
