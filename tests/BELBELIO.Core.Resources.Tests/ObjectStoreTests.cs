@@ -21,6 +21,11 @@ public class ObjectStoreTests
         Assert.Same(second, ObjectStore.Get<List<string>>("StoreJob.Second").Data);
         // A second plugin with the same name finds the name taken, whatever its case.
         Assert.Equal(ResultStatus.Success, ObjectStore.Get("STOREJOB.FIRST").Status);
+
+        // A caller can walk GetAll while the store changes.
+        foreach (var entry in ObjectStore.GetAll().Data)
+            ObjectStore.Set("StoreJob.Seen." + entry.Key, entry.Value);
+        Assert.Same(first, ObjectStore.GetAll().Data["storejob.seen.storejob.first"]);
     }
 
     [Fact]

@@ -101,9 +101,9 @@ public static class ObjectStore
     {
         lock (_lock)
         {
-            // The returned view wraps the live dictionary rather than a copy, so later Set, Remove
-            // or Clear calls show through it.
-            return new(ResultStatus.Success, _store.AsReadOnly(), "Retrieved all shared objects.");
+            // The returned view wraps a copy taken under the lock, so a caller can walk it while
+            // other calls Set, Remove or Clear.
+            return new(ResultStatus.Success, new Dictionary<string, object>(_store, StringComparer.OrdinalIgnoreCase).AsReadOnly(), "Retrieved all shared objects.");
         }
     }
 }

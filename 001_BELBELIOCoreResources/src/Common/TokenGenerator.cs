@@ -56,8 +56,9 @@ public static class TokenGenerator
         ValidateTokenLength(tokenLength);
 
         var generatedToken = GenerateResponseToken(requestToken, sharedKey, tokenLength);
-        // The comparison ignores case, so lowercase responses verify too.
-        return generatedToken.Equals(responseToken, StringComparison.OrdinalIgnoreCase);
+        // The comparison ignores case, so lowercase responses verify too. It takes the same time
+        // however many leading characters match.
+        return CryptographicOperations.FixedTimeEquals(Encoding.UTF8.GetBytes(generatedToken), Encoding.UTF8.GetBytes(responseToken.ToUpperInvariant()));
     }
 
     private static void ValidateTokenLength(int tokenLength)
