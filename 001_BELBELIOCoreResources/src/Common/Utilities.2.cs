@@ -166,7 +166,7 @@ public class Utilities
         if (string.IsNullOrEmpty(imagepath))
             return null!;
 
-        var uri = $"pack://application:,,,/{Assembly.GetExecutingAssembly().FullName}" + ";component/" + imagepath;
+        var uri = $"pack://application:,,,/{Assembly.GetExecutingAssembly().GetName().Name}" + ";component/" + imagepath;
         return new Uri(uri);
     }
 
@@ -575,7 +575,7 @@ public class Utilities
     public static string listGroups()
     {
         var _groups = "";
-        var wi = WindowsIdentity.GetCurrent();
+        using var wi = WindowsIdentity.GetCurrent();
 
         if (wi.Groups != null)
         {

@@ -143,9 +143,9 @@ namespace BELBELIO.Core.Resources.Common
             if (response == "" && includePersonal)
             {
                 FileInfo personalInfo = new FileInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments).ToString());
-                if (File.Exists($"{personalInfo.Directory}\\{fileName}"))
+                if (File.Exists($"{personalInfo.FullName}\\{fileName}"))
                 {
-                    response = $"{personalInfo.Directory}\\{fileName}";
+                    response = $"{personalInfo.FullName}\\{fileName}";
                 }
             }
 
@@ -203,11 +203,11 @@ namespace BELBELIO.Core.Resources.Common
             }
             // The URI points into this library's assembly, not the entry executable, so paths are
             // relative to this project.
-            string RootNameSpace = Assembly.GetExecutingAssembly().FullName ?? "";
+            string RootNameSpace = Assembly.GetExecutingAssembly().GetName().Name ?? "";
             return new Uri("pack://application:,,,/" + RootNameSpace + ";component/" + imagepath);
         }
 
-        public static BitmapImage getResourceImage(string? path, string defaultpath = "")
+        public static BitmapImage? getResourceImage(string? path, string defaultpath = "")
         {
             if (string.IsNullOrEmpty(defaultpath))
             {
@@ -392,8 +392,9 @@ namespace BELBELIO.Core.Resources.Common
                 // RegistryView.Default follows the process bitness, so a 32-bit process on 64-bit
                 // Windows sees the WOW6432Node view of HKLM\SOFTWARE.
                 using (RegistryKey baseKey = RegistryKey.OpenBaseKey(hive, RegistryView.Default))
+                using (RegistryKey? subKey = baseKey.OpenSubKey(keyPath))
                 {
-                    return baseKey.OpenSubKey(keyPath) != null;
+                    return subKey != null;
                 }
             }
             catch
@@ -565,7 +566,7 @@ namespace BELBELIO.Core.Resources.Common
             string listGroups = "";
             // Group SIDs are translated to account names. A SID that cannot be resolved is listed
             // as its SID string. Each entry ends with a new line.
-            WindowsIdentity groupIdentity = WindowsIdentity.GetCurrent();
+            using WindowsIdentity groupIdentity = WindowsIdentity.GetCurrent();
             if (groupIdentity.Groups != null)
             {
                 foreach (IdentityReference group in groupIdentity.Groups)
