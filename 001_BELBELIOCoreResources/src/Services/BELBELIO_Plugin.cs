@@ -73,7 +73,7 @@ namespace BELBELIO.Core.Resources.Services
                     throw new System.InvalidOperationException("Plugin name cannot be empty");
                 
                 // Use unified ObjectStore
-                if (ObjectStore.Get(pluginName) != null)
+                if (ObjectStore.Get(pluginName).Status == BELBELIO.Core.Resources.Models.ResultStatus.Success)
                 {
                     BELBELIO.Core.Resources.Services.NotificationService.Notifications.Raise($"Plugin '{pluginName}' already registered. Initialization rejected.", BELBELIO.Core.Resources.Services.NotificationService.AlertLevel.GeneralError, writeLogFile: true);
                     return;
@@ -111,9 +111,9 @@ namespace BELBELIO.Core.Resources.Services
         private string? GetPluginMetadata(string propertyName)
         {
             var type = GetType();
-            // The attribute is inherited. A subclass without its own attribute reads the one on
-            // PluginBase, so Name resolves to "DefaultPlugin" whatever the Name property returns.
-            var attr = type.GetCustomAttribute<BELBELIO_PluginAttribute>();
+            // Only the plugin's own attribute counts. A subclass without one falls back to its
+            // properties, so its Name override is used.
+            var attr = type.GetCustomAttribute<BELBELIO_PluginAttribute>(inherit: false);
 
             if (attr == null) return null;
             return propertyName switch

@@ -27,9 +27,8 @@ namespace BELBELIO.Core.Resources.Services
     }
 
     /// <summary>
-    /// The attribute is inheritable and GetCustomAttribute searches base classes. A derived class
-    /// without its own attribute therefore reads these values, so its IPlugin.Name resolves to
-    /// "DefaultPlugin" and its Description to "" whatever its overrides return.
+    /// The attribute is read from the plugin's own class only. A derived class without its own
+    /// attribute falls back to its properties, so its overrides of Name and the others count.
     /// </summary>
     [BELBELIO_Plugin(Name = "DefaultPlugin", TabName = "DefaultPlugin", Description = "")]
     public abstract class PluginBase : UserControl, IPlugin, IDisposable
@@ -112,7 +111,7 @@ namespace BELBELIO.Core.Resources.Services
         }
         private string? GetPluginMetadata(string propertyName)
         {
-            var attribute = GetType().GetCustomAttribute<BELBELIO_PluginAttribute>();
+            var attribute = GetType().GetCustomAttribute<BELBELIO_PluginAttribute>(inherit: false);
             if (attribute == null) return null;
             return propertyName switch
             {
