@@ -23,7 +23,9 @@ namespace BELBELIO.Core.Resources.Services
         public static async Task<List<PluginMetadata>> DiscoverAsync(string? customFolderPath = null, Dispatcher? uiDispatcher = null)
         {
             // Discovery runs on the thread pool so the caller's UI thread is not blocked while
-            // assemblies load.
+            // assemblies load. UserControl plugins are built through the application's dispatcher
+            // when the caller gives none.
+            uiDispatcher ??= Application.Current?.Dispatcher;
             return await Task.Run(() => Discover(customFolderPath, uiDispatcher));
         }
 
@@ -32,9 +34,9 @@ namespace BELBELIO.Core.Resources.Services
             List<PluginMetadata> plugins = [];
 
             string pluginsFolder = customFolderPath ?? Path.Combine(Common.Utilities.exeFilePath, Config.PluginsFolderName);
-            // When the chosen folder itself lies under a Settings or Logs directory, nothing is
-            // scanned or created.
-            if (IsIgnoredDirectoryPath(pluginsFolder))
+            // When the chosen folder itself is named Settings or Logs, nothing is scanned or
+            // created.
+            if (IsIgnoredDirectoryPath(Path.GetFileName(pluginsFolder)))
             {
                 return plugins;
             }
@@ -49,10 +51,10 @@ namespace BELBELIO.Core.Resources.Services
                 return plugins;
             }
 
-            // Only whole path segments named Settings or Logs are matched, ignoring case, so DLLs
-            // inside plugin settings folders are never loaded.
+            // Only whole path segments below the plugins folder named Settings or Logs are matched,
+            // ignoring case, so DLLs inside plugin settings folders are never loaded.
             var dllFiles = Directory.GetFiles(pluginsFolder, "*.dll", SearchOption.AllDirectories)
-                .Where(filePath => !IsIgnoredDirectoryPath(Path.GetDirectoryName(filePath) ?? string.Empty))
+                .Where(filePath => !IsIgnoredDirectoryPath(Path.GetRelativePath(pluginsFolder, Path.GetDirectoryName(filePath) ?? pluginsFolder)))
                 .ToArray();
             Notifications.Raise($"Found {dllFiles.Length} DLL file(s)");
 
@@ -154,7 +156,8 @@ namespace BELBELIO.Core.Resources.Services
             {
                 // WPF controls must be created on the dispatcher's thread, and discovery runs on a
                 // pool thread, so UserControl plugins are built through the dispatcher. With no
-                // dispatcher they are built on the pool thread like other plugins.
+                // dispatcher (no running application) they are built on the pool thread like other
+                // plugins.
                 IPlugin pluginInstance = typeof(UserControl).IsAssignableFrom(pluginType) && uiDispatcher is not null
                     ? uiDispatcher.Invoke(() => (IPlugin)Activator.CreateInstance(pluginType)!)
                     : (IPlugin)Activator.CreateInstance(pluginType)!;

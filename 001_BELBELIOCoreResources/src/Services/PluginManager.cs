@@ -11,7 +11,9 @@ namespace BELBELIO.Core.Resources.Services
         public static async Task<ServiceResult<List<PluginMetadata>>> DiscoverAsync(string? customFolderPath = null, Dispatcher? uiDispatcher = null)
         {
             // Runs the scan on a thread-pool thread so the caller is not blocked during assembly
-            // loading.
+            // loading. UserControl plugins are then built through the application's dispatcher
+            // when the caller gives none.
+            uiDispatcher ??= System.Windows.Application.Current?.Dispatcher;
             var plugins = await Task.Run(() => Discover(customFolderPath, uiDispatcher));
             return new(ResultStatus.Success, plugins, $"Discovered {plugins.Count} plugin(s).");
         }
@@ -21,7 +23,7 @@ namespace BELBELIO.Core.Resources.Services
             List<PluginMetadata> plugins = new List<PluginMetadata>();
             string scanPath = customFolderPath ?? Path.Combine(Utilities.exeFilePath, Config.PluginsFolderName);
 
-            if (IsIgnoredDirectoryPath(scanPath))
+            if (IsIgnoredDirectoryPath(Path.GetFileName(scanPath)))
             {
                 return plugins;
             }
@@ -38,9 +40,9 @@ namespace BELBELIO.Core.Resources.Services
             }
 
             // Searches every subfolder, but drops any DLL with an ignored folder name anywhere in
-            // its directory path, e.g. Plugins/Foo/Settings/x.dll.
+            // its directory path below the scan folder, e.g. Plugins/Foo/Settings/x.dll.
             string[] pluginCandidates = Directory.GetFiles(scanPath, "*.dll", SearchOption.AllDirectories)
-                .Where(filePath => !IsIgnoredDirectoryPath(Path.GetDirectoryName(filePath) ?? string.Empty))
+                .Where(filePath => !IsIgnoredDirectoryPath(Path.GetRelativePath(scanPath, Path.GetDirectoryName(filePath) ?? scanPath)))
                 .ToArray();
             NotificationService.Notifications.Raise($"Found {pluginCandidates.Length} DLL file(s)");
 
@@ -80,8 +82,8 @@ namespace BELBELIO.Core.Resources.Services
         private static bool IsIgnoredDirectoryPath(string path)
         {
             // Compares whole path segments, ignoring case, so "logs" matches but "MyLogs" does
-            // not. Every segment of the full path is checked, including those above the plugins
-            // folder.
+            // not. Every segment of the given path is checked, so callers pass only the plugins
+            // folder's own name or the part below it.
             return path.Split(new[] { Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar }, StringSplitOptions.RemoveEmptyEntries)
                 .Any(directory => Config.IgnoredDirectoryNames.Contains(directory, StringComparer.OrdinalIgnoreCase));
         }
@@ -153,9 +155,8 @@ namespace BELBELIO.Core.Resources.Services
             try
             {
                 // WPF controls must be created on the thread that owns them, so UserControl
-                // plugins are built through the dispatcher. Without a dispatcher they are built on
-                // the calling thread, which is a thread-pool thread when called from
-                // DiscoverAsync.
+                // plugins are built through the dispatcher. Without a dispatcher (no running
+                // application) they are built on the calling thread.
                 var instance = typeof(System.Windows.Controls.UserControl).IsAssignableFrom(pluginType) && uiDispatcher is not null
                     ? uiDispatcher.Invoke(() => (IPlugin)Activator.CreateInstance(pluginType)!)
                     : (IPlugin)Activator.CreateInstance(pluginType)!;
