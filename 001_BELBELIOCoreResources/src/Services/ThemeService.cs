@@ -58,16 +58,15 @@ namespace BELBELIO.Core.Resources.Services
             public string? FontFamily { get; set; }
 
             /// <summary>
-            /// WhenWritingDefault drops a value of 0 when saving, because 0 is the default for
-            /// double. On the next load the missing value takes the initializer. A saved Scale of 0
-            /// therefore comes back as 1.0, a FontSize of 0 as 12, and an opacity of 0 as 1 or 0.4.
+            /// These values are always written, 0 included, so a saved Scale or opacity of 0 loads
+            /// back as 0. Only a value missing from the file takes the initializer.
             /// </summary>
             [JsonPropertyName("Scale")]
-            [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+            [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
             public double Scale { get; set; } = 1.0;
 
             [JsonPropertyName("FontSize")]
-            [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+            [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
             public double FontSize { get; set; } = 12;
 
             [JsonPropertyName("ForegroundColor")]
@@ -80,11 +79,11 @@ namespace BELBELIO.Core.Resources.Services
             public string? BackGroundGradient2 { get; set; }
 
             [JsonPropertyName("BackGroundLinearGradientBrushOpacity")]
-            [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+            [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
             public double BackGroundLinearGradientBrushOpacity { get; set; } = 1;
 
             [JsonPropertyName("BackGroundLinearGradientBrushHighlighterOpacity")]
-            [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)]
+            [JsonIgnore(Condition = JsonIgnoreCondition.Never)]
             public double BackGroundLinearGradientBrushHighlighterOpacity { get; set; } = 0.4;
         }
 
@@ -376,11 +375,14 @@ namespace BELBELIO.Core.Resources.Services
             try
             {
                 // The theme string is stored before the brush is built, and brushName doubles as
-                // the resource key in merged dictionary 0. A name that SetThemePropertyString
-                // doesn't know still sets the resource but leaves the theme untouched.
+                // the resource key in merged dictionary 0. RefreshTheme then writes the theme's
+                // values back, so a gradient stop name holds its Color again and the gradient
+                // brushes built from it follow. A name that SetThemePropertyString doesn't know
+                // keeps the brush and leaves the theme untouched.
                 SetThemePropertyString(brushName, brushString);
                 var brush = (Brush?)new BrushConverter().ConvertFromString(brushString);
                 Application.Current.Resources.MergedDictionaries[0][brushName] = brush;
+                RefreshTheme();
             }
             catch (Exception ex)
             {
