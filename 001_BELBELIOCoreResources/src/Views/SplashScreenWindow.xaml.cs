@@ -52,7 +52,10 @@ namespace BELBELIO.Core.Resources.Views
             TMR_Splash_Close.Interval = new TimeSpan(0, 0, 0, 0, 500);
 
             if (!Utilities.Application_Loading)
+            {
+                TMR_Splash_Close.Stop();
                 Close();
+            }
         }
     }
 }
