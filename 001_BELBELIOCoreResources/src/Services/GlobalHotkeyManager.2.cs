@@ -54,9 +54,13 @@ namespace BELBELIO.Core.Resources.Services
 
         #region Events and Callbacks
 
-        public void RegisterGlobalHotKey(KeyGesture hotkey, Action callback)
+        /// <summary>
+        /// Returns the id for UnregisterGlobalHotKey, or 0 when the hotkey was not registered.
+        /// </summary>
+        public int RegisterGlobalHotKey(KeyGesture hotkey, Action callback)
         {
-            if (_window == null) return;
+            int hotKeyId = 0;
+            if (_window == null) return hotKeyId;
 
             if (_hwndSource == null)
             {
@@ -75,12 +79,13 @@ namespace BELBELIO.Core.Resources.Services
                 int virtualKey = KeyInterop.VirtualKeyFromKey(hotkey.Key);
                 // Ids are handed out from 9000 upward and never reused, so a released id cannot
                 // collide with a later one.
-                int hotKeyId = _nextHotKeyId++;
+                hotKeyId = _nextHotKeyId++;
 
-                RegisterHotKey(_windowHandle, hotKeyId, modifierFlags, virtualKey);
+                // A combination that another application holds is not registered, and 0 is
+                // returned.
+                if (!RegisterHotKey(_windowHandle, hotKeyId, modifierFlags, virtualKey))
+                    return 0;
                 
-                // The id and callback are stored whether or not the native registration succeeds,
-                // so the id is still released and cleared later.
                 _globalHotKeyCallbacks[hotKeyId] = callback;
                 _registeredGlobalIds.Add(hotKeyId);
             }
@@ -89,6 +94,7 @@ namespace BELBELIO.Core.Resources.Services
             {
                 UnregisterAllHotKeys();
             };
+            return hotKeyId;
         }
 
         public void UnregisterGlobalHotKey(int hotKeyId)
