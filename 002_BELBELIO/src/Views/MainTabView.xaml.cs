@@ -80,6 +80,13 @@ namespace BELBELIO.Views
             try
             {
                 var tabs = await PluginLoader.LoadTabsAsync(Dispatcher, plugins);
+                // The window may have closed while the plugins loaded. Those are cleaned up now,
+                // since the window's Cleanup ran before they were in the list.
+                if (shuttingDown)
+                {
+                    Cleanup();
+                    return;
+                }
                 var settingsResult = settingsService.GetSettings();
                 // Saved order and names apply only when settings load. Otherwise tabs keep their
                 // loaded order and headers. A missing key yields null data, which ApplySettings
@@ -247,6 +254,13 @@ namespace BELBELIO.Views
                 draggedTab == null ||
                 e.LeftButton != MouseButtonState.Pressed)
             {
+                // A move with the button up drops a drag whose release was missed outside the
+                // window, so a later press in the content cannot start it.
+                if (e.LeftButton != MouseButtonState.Pressed)
+                {
+                    draggedTab = null;
+                    dragOwner = null;
+                }
                 return;
             }
             var position = e.GetPosition(dragOwner);
