@@ -49,10 +49,12 @@ public partial class MainTabView : UserControl
 
     /// <summary>
     /// If settings cannot be read, order and names stay null and tabs keep the loader order and
-    /// headers.
+    /// headers. Loaded fires again each time the view re-enters the tree, so the handler removes
+    /// itself and the tabs load once.
     /// </summary>
     private async void MainTabView_Loaded(object sender, RoutedEventArgs e)
     {
+        Loaded -= MainTabView_Loaded;
         var tabs = await PluginLoader.LoadTabPluginsAsync();
         var settings = settingsService.GetSettings();
         SettingsResult<List<string>>? order = null;

@@ -45,6 +45,8 @@ namespace BELBELIO.Views
 
         private async void MainTabView_Loaded(object sender, RoutedEventArgs e)
         {
+            // Loaded fires again each time the view re-enters the tree, so the tabs load once.
+            Loaded -= MainTabView_Loaded;
             // Resuming on the captured context keeps the rest of this handler on the UI thread,
             // which Items and the tab controls need.
             var filteredTabs = await Common.Utilities.LoadPlugins().ConfigureAwait(true);
@@ -67,6 +69,8 @@ namespace BELBELIO.Views
             if (sender is not TabControl tabControl ||
                 ItemsControl.ContainerFromElement(tabControl, e.OriginalSource as DependencyObject) is not TabItem tabItem)
             {
+                // A press off the tabs drops a drag whose release was missed outside the window.
+                draggedTab = null;
                 return;
             }
 
