@@ -248,19 +248,19 @@ namespace BELBELIO.Views
 
         private void Tabs_PreviewMouseMove(object sender, MouseEventArgs e)
         {
+            // A move with the button up drops a drag whose release was missed outside the
+            // window, so a later press in the content cannot start it.
+            if (e.LeftButton != MouseButtonState.Pressed)
+            {
+                draggedTab = null;
+                dragOwner = null;
+                return;
+            }
             // Outer TabControls also see tunnelled moves from nested ones, so only the control
             // that owns the pending drag reacts.
             if (sender != dragOwner ||
-                draggedTab == null ||
-                e.LeftButton != MouseButtonState.Pressed)
+                draggedTab == null)
             {
-                // A move with the button up drops a drag whose release was missed outside the
-                // window, so a later press in the content cannot start it.
-                if (e.LeftButton != MouseButtonState.Pressed)
-                {
-                    draggedTab = null;
-                    dragOwner = null;
-                }
                 return;
             }
             var position = e.GetPosition(dragOwner);
