@@ -103,7 +103,7 @@ public static class ObjectStore
         {
             // The returned view wraps a copy taken under the lock, so a caller can walk it while
             // other calls Set, Remove or Clear.
-            return new(ResultStatus.Success, new Dictionary<string, object>(_store, StringComparer.OrdinalIgnoreCase).AsReadOnly(), "Retrieved all shared objects.");
+            return new(ResultStatus.Success, new Dictionary<string, object>(_store, _store.Comparer).AsReadOnly(), "Retrieved all shared objects.");
         }
     }
 }
