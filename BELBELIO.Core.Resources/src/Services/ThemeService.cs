@@ -301,7 +301,7 @@ namespace BELBELIO.Core.Resources.Services
                 // This writes into merged dictionary 0 of the application resources. The resource
                 // keys must match the keys the XAML looks up, and that first merged dictionary
                 // must already exist.
-                smd(0, resourceKey, themeProperty);
+                setMergedDictionaries(0, resourceKey, themeProperty);
             }
         }
         #endregion
@@ -611,11 +611,6 @@ namespace BELBELIO.Core.Resources.Services
                 }
             }
             return;
-        }
-
-        private static void smd(int dictionaryIndex, string dictionaryKey, object dictionaryItem)
-        {
-            setMergedDictionaries(dictionaryIndex, dictionaryKey, dictionaryItem);
         }
         #endregion
 
