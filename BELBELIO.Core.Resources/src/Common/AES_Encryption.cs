@@ -160,7 +160,7 @@ public static class AES_Encryption
         using (var rfc2898DeriveBytes = new Rfc2898DeriveBytes(Encoding.UTF8.GetBytes(password), salt, IterationCount, HashAlgorithmName.SHA256))
         {
             // Always 32 bytes, the 256-bit key, whatever salt length was used.
-            return rfc2898DeriveBytes.GetBytes(DefaultSaltSize);
+            return rfc2898DeriveBytes.GetBytes(KeySize / 8);
         }
     }
 
