@@ -115,7 +115,7 @@ namespace BELBELIO.Core.Resources.Common
             {
                 try
                 {
-                    FileInfo exeInfo = new FileInfo(Environment.ProcessPath?.ToString() ?? "");
+                    FileInfo exeInfo = new FileInfo(Environment.ProcessPath ?? "");
                     if (File.Exists($"{exeInfo.Directory}\\{fileName}"))
                     {
                         response = $"{exeInfo.Directory}\\{fileName}";
@@ -142,7 +142,7 @@ namespace BELBELIO.Core.Resources.Common
             // --- 3) Personal documents ---
             if (response == "" && includePersonal)
             {
-                FileInfo personalInfo = new FileInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments).ToString());
+                FileInfo personalInfo = new FileInfo(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments));
                 if (File.Exists($"{personalInfo.FullName}\\{fileName}"))
                 {
                     response = $"{personalInfo.FullName}\\{fileName}";
@@ -203,8 +203,8 @@ namespace BELBELIO.Core.Resources.Common
             }
             // The URI points into this library's assembly, not the entry executable, so paths are
             // relative to this project.
-            string RootNameSpace = Assembly.GetExecutingAssembly().GetName().Name ?? "";
-            return new Uri("pack://application:,,,/" + RootNameSpace + ";component/" + imagepath);
+            string assemblyName = Assembly.GetExecutingAssembly().GetName().Name ?? "";
+            return new Uri("pack://application:,,,/" + assemblyName + ";component/" + imagepath);
         }
 
         public static BitmapImage? getResourceImage(string? path, string defaultpath = "")
@@ -214,25 +214,25 @@ namespace BELBELIO.Core.Resources.Common
                 defaultpath = "Resources/Assets/Images/error_image.png";
             }
 
-            BitmapImage? _BitmapImage = null;
+            BitmapImage? bitmapImage = null;
             try
             {
                 // Checking the cached resource list first means a missing image falls back to
                 // defaultpath instead of failing inside BitmapImage.
                 if (ResourceExists(path??""))
                 {
-                    _BitmapImage = new BitmapImage(packURI(path ?? ""));
+                    bitmapImage = new BitmapImage(packURI(path ?? ""));
                 }
                 else
                 {
-                    _BitmapImage = new BitmapImage(packURI(defaultpath));
+                    bitmapImage = new BitmapImage(packURI(defaultpath));
                 }
             }
             catch (Exception ex)
             {
                 NotificationService.Notifications.Raise($"Failed to load resource image {path}: {ex.Message}", NotificationService.AlertLevel.GeneralError, "BELBELIO Alert", null, false, false);
             }
-            return _BitmapImage;
+            return bitmapImage;
         }
 
         public static string getResourceText(string path, string NameSpace = "")
@@ -306,7 +306,7 @@ namespace BELBELIO.Core.Resources.Common
         // It's a bit of a hack, but fast
         public static IEnumerable<object> GetResourcePaths(Assembly assembly)
         {
-            var CurrentCulture = Thread.CurrentThread.CurrentCulture;
+            var currentCulture = Thread.CurrentThread.CurrentCulture;
 
             var resourceName = assembly.GetName().Name + ".g";
 
@@ -316,7 +316,7 @@ namespace BELBELIO.Core.Resources.Common
             {
                 // createIfNotExists loads the set on demand. tryParents falls back toward the
                 // neutral culture when no set exists for the exact culture.
-                var resourceSet = resourceManager.GetResourceSet(CurrentCulture, true, true);
+                var resourceSet = resourceManager.GetResourceSet(currentCulture, true, true);
 
                 if (resourceSet != null)
                 {
@@ -501,29 +501,29 @@ namespace BELBELIO.Core.Resources.Common
             for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); ++i)
             {
                 DependencyObject child = VisualTreeHelper.GetChild(obj, i);
-                if (child is TextBox)
+                if (child is TextBox textBox)
                 {
-                    ((TextBox)child).Clear();
+                    textBox.Clear();
                 }
-                if (child is PasswordBox)
+                if (child is PasswordBox passwordBox)
                 {
-                    ((PasswordBox)child).Clear();
+                    passwordBox.Clear();
                 }
-                if (child is RichTextBox)
+                if (child is RichTextBox richTextBox)
                 {
-                    ((RichTextBox)child).Document.Blocks.Clear();
+                    richTextBox.Document.Blocks.Clear();
                 }
-                if (child is ComboBox)
+                if (child is ComboBox comboBox)
                 {
-                    ((ComboBox)child).SelectedIndex = 0;
+                    comboBox.SelectedIndex = 0;
                 }
-                if (child is CheckBox)
+                if (child is CheckBox checkBox)
                 {
-                    ((CheckBox)child).IsChecked = false;
+                    checkBox.IsChecked = false;
                 }
-                if (child is ListBox)
+                if (child is ListBox listBox)
                 {
-                    ((ListBox)child).SelectedIndex = 0;
+                    listBox.SelectedIndex = 0;
                 }
 
                 // Recursive call for child elements
@@ -537,8 +537,7 @@ namespace BELBELIO.Core.Resources.Common
         /// </summary>
         public static bool _isUserLoggedIn()
         {
-            string? tempDir =  Path.GetTempPath() ?? "TempDir not found";
-            bool IsUserLoggedIn = true;
+            bool isUserLoggedIn = true;
 
             try
             {
@@ -551,14 +550,14 @@ namespace BELBELIO.Core.Resources.Common
                 // Fallback to Explorer process check
                 if (Process.GetProcessesByName("explorer").Length == 0)
                 {
-                    IsUserLoggedIn = false;
+                    isUserLoggedIn = false;
                 }
             }
             catch (Exception)
             {
             }
 
-            return IsUserLoggedIn;
+            return isUserLoggedIn;
         }
 
         public static string listGroups()
