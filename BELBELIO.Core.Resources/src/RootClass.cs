@@ -9,9 +9,6 @@ internal static class RootClass
     /// </summary>
     public static string Namespace()
     {
-        var assembly = Assembly.GetExecutingAssembly();
-        var assemblyName = assembly.GetName();
-        var defaultNamespace = assemblyName.Name ?? "";
-        return defaultNamespace;
+        return Assembly.GetExecutingAssembly().GetName().Name ?? "";
     }
 } 
