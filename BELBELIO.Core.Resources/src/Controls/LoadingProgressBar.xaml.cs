@@ -9,7 +9,6 @@ using Microsoft.Win32;
 using BELBELIO.Core.Resources;
 using BELBELIO.Core.Resources.Controls;
 using System.Reflection.Metadata;
-using static BELBELIO.Core.Resources.Controls.LoadingProgressBar;
 
 namespace BELBELIO.Core.Resources.Controls
 {
@@ -24,7 +23,7 @@ namespace BELBELIO.Core.Resources.Controls
         { 
             get
             {
-                    return (Loading_Progressbar_Note.Text);
+                    return Loading_Progressbar_Note.Text;
             }
             set
             {
@@ -39,10 +38,10 @@ namespace BELBELIO.Core.Resources.Controls
         public Visibility SetVisibility
         {
             get { return LoadingGrid.Visibility; }
-            set { visability_fixup(value); } 
+            set { ApplyVisibility(value); } 
         }
 
-        private void visability_fixup(Visibility value)
+        private void ApplyVisibility(Visibility value)
         {
             this.LoadingGrid.Visibility = value;
             // Only Visible starts the indeterminate animation; Hidden and Collapsed both stop it,
