@@ -211,28 +211,28 @@ namespace BELBELIO.Core.Resources.Controls
             Utilities.MainWindow.Load_Initial_Module();
         }
 
-        private void PickFontFamily(ref Label obj_FontFamily, ref Label obj_FontSize)
+        private void PickFontFamily(ref Label fontFamilyLabel, ref Label fontSizeLabel)
         {
-            var fnt = new Forms.FontDialog
+            var fontDialog = new Forms.FontDialog
             {
-                Font = new Drawing.Font(obj_FontFamily.Content.ToString(), Convert.ToSingle(obj_FontSize.Content))
+                Font = new Drawing.Font(fontFamilyLabel.Content.ToString(), Convert.ToSingle(fontSizeLabel.Content))
             };
-            if (fnt.ShowDialog() == Forms.DialogResult.OK)
+            if (fontDialog.ShowDialog() == Forms.DialogResult.OK)
             {
-                obj_FontFamily.Content = fnt.Font.Name;
-                obj_FontSize.Content = fnt.Font.Size;
+                fontFamilyLabel.Content = fontDialog.Font.Name;
+                fontSizeLabel.Content = fontDialog.Font.Size;
             }
         }
 
-        private void PickColor(ref Label obj)
+        private void PickColor(ref Label colorLabel)
         {
-            var clr = new Forms.ColorDialog();
+            var colorDialog = new Forms.ColorDialog();
             // The background must be a SolidColorBrush. Alpha is dropped both ways, so the picked
             // colour is always opaque.
-            var brush = (Media.SolidColorBrush)obj.Background;
-            clr.Color = Drawing.Color.FromArgb(brush.Color.R, brush.Color.G, brush.Color.B);
-            if (clr.ShowDialog() == Forms.DialogResult.OK)
-                obj.Background = new Media.SolidColorBrush(Media.Color.FromRgb(clr.Color.R, clr.Color.G, clr.Color.B));
+            var brush = (Media.SolidColorBrush)colorLabel.Background;
+            colorDialog.Color = Drawing.Color.FromArgb(brush.Color.R, brush.Color.G, brush.Color.B);
+            if (colorDialog.ShowDialog() == Forms.DialogResult.OK)
+                colorLabel.Background = new Media.SolidColorBrush(Media.Color.FromRgb(colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B));
         }
 
         private void Logs_Tab_MouseUp(object sender, MouseButtonEventArgs e)

@@ -178,12 +178,12 @@ public partial class SettingsControl : UserControl
     {
         if (ThemeService.CurrentTheme != null)
         {
-            var serializer = new JsonSerializerOptions
+            var serializerOptions = new JsonSerializerOptions
             {
                 WriteIndented = true,
                 DefaultIgnoreCondition = JsonIgnoreCondition.WhenWritingNull
             };
-            var jsonString = JsonSerializer.Serialize(ThemeService.CurrentTheme, serializer);
+            var jsonString = JsonSerializer.Serialize(ThemeService.CurrentTheme, serializerOptions);
             this.Theme_Editor.Text = jsonString;
         }else
         {
@@ -194,11 +194,11 @@ public partial class SettingsControl : UserControl
 
     private bool Apply_Theme()
     {
-        ThemeService.Theme? new_theme;
+        ThemeService.Theme? newTheme;
 
         try
         {
-            new_theme = JsonSerializer.Deserialize<ThemeService.Theme>(this.Theme_Editor.Text);
+            newTheme = JsonSerializer.Deserialize<ThemeService.Theme>(this.Theme_Editor.Text);
         }
         catch (JsonException ex)
         {
@@ -207,7 +207,7 @@ public partial class SettingsControl : UserControl
         }
 
         // Deserialize returns null for the JSON literal null rather than throwing.
-        if (new_theme is null)
+        if (newTheme is null)
         {
             Notifications.Raise("Failed to parse theme JSON: a theme object is required.", NotificationService.AlertLevel.GeneralError);
             return false;
@@ -215,7 +215,7 @@ public partial class SettingsControl : UserControl
 
         // The parsed theme replaces the current one in memory only. Saving happens in the Apply
         // handler.
-        ThemeService.CurrentTheme = new_theme;
+        ThemeService.CurrentTheme = newTheme;
         ThemeService.RefreshTheme();
 
         return true;
@@ -267,35 +267,35 @@ public partial class SettingsControl : UserControl
         Utilities.MainWindow.Load_Initial_Module(null);
     }
 #pragma warning disable IDE0060
-    private void PickFontFamily(ref Label obj_FontFamily, ref Label obj_FontSize)
+    private void PickFontFamily(ref Label fontFamilyLabel, ref Label fontSizeLabel)
 #pragma warning restore IDE0060
     {
-        var fontDialog1 = new System.Windows.Forms.FontDialog
+        var fontDialog = new System.Windows.Forms.FontDialog
         {
-            Font = new System.Drawing.Font(obj_FontFamily.Content.ToString(), Convert.ToSingle(obj_FontSize.Content))
+            Font = new System.Drawing.Font(fontFamilyLabel.Content.ToString(), Convert.ToSingle(fontSizeLabel.Content))
         };
-        if (fontDialog1.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+        if (fontDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
-            obj_FontFamily.Content = fontDialog1.Font.Name;
-            obj_FontSize.Content = fontDialog1.Font.Size;
+            fontFamilyLabel.Content = fontDialog.Font.Name;
+            fontSizeLabel.Content = fontDialog.Font.Size;
         }
     }
 #pragma warning disable IDE0060
-    private void PickColor(ref Label obj)
+    private void PickColor(ref Label colorLabel)
 #pragma warning restore IDE0060
     {
-        var colorDlg = new System.Windows.Forms.ColorDialog();
-        var currentBackground = (System.Windows.Media.SolidColorBrush)obj.Background;
+        var colorDialog = new System.Windows.Forms.ColorDialog();
+        var currentBackground = (System.Windows.Media.SolidColorBrush)colorLabel.Background;
         // Alpha is dropped in both directions, so a picked colour is always opaque.
-        colorDlg.Color = System.Drawing.Color.FromArgb(
+        colorDialog.Color = System.Drawing.Color.FromArgb(
             currentBackground.Color.R,
             currentBackground.Color.G,
             currentBackground.Color.B);
 
-        if (colorDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+        if (colorDialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
         {
-            obj.Background = new System.Windows.Media.SolidColorBrush(
-                System.Windows.Media.Color.FromRgb(colorDlg.Color.R, colorDlg.Color.G, colorDlg.Color.B)
+            colorLabel.Background = new System.Windows.Media.SolidColorBrush(
+                System.Windows.Media.Color.FromRgb(colorDialog.Color.R, colorDialog.Color.G, colorDialog.Color.B)
             );
         }
     }
