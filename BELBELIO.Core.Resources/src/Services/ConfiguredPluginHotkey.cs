@@ -167,9 +167,8 @@ public sealed class ConfiguredPluginHotkey
         }
         if (!preferences.Enabled || !sameGesture)
         {
-            var oldId = _id;
             // When _manager is null, nothing was ever registered, so there is nothing to release.
-            if (oldId is int registeredOldId && _manager is not null)
+            if (_id is int registeredOldId && _manager is not null)
             {
                 var unregister = _manager.UnregisterGlobalHotKey(registeredOldId);
                 // The old hotkey could not be released, so the new one is removed to return to the
@@ -193,9 +192,9 @@ public sealed class ConfiguredPluginHotkey
                 else return unregister;
             }
         }
-        if (registeredId is int id2)
+        if (registeredId is int newId)
         {
-            _id = id2;
+            _id = newId;
             _gesture = parsed;
         }
         // Only reached on success. A failed Apply leaves the previous tab behaviour in place.
