@@ -285,13 +285,11 @@ namespace BELBELIO.Core.Resources.Services
                 // With no subscribers, no display control is built.
                 if (NotificationRaised is { } handlers)
                 {
-                    Action raiseEvent = () => 
+                    InvokeOnUiThread(() =>
                     {
                         UIElement displayControl = CreateAlertDisplay(alert);
                         handlers(this, new AlertEventArgs { AlertObject = alert, DisplayControl = displayControl });
-                    };
-
-                    InvokeOnUiThread(raiseEvent);
+                    });
                 }
 
                 // Success does not mean the file was written, since that finishes later.
