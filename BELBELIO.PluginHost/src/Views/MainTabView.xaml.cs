@@ -6,6 +6,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using BELBELIO.Core.Resources.Common;
+using BELBELIO.Core.Resources.Models;
 using BELBELIO.Core.Resources.Services;
 using BELBELIO.PluginHost.Services;
 
@@ -91,7 +92,7 @@ namespace BELBELIO.Views
                 // Saved order and names apply only when settings load. Otherwise tabs keep their
                 // loaded order and headers. A missing key yields null data, which ApplySettings
                 // ignores.
-                if (settingsResult.Status == BELBELIO.Core.Resources.Models.ResultStatus.Success && settingsResult.Data != null)
+                if (settingsResult.Status == ResultStatus.Success && settingsResult.Data != null)
                 {
                     var orderResult = settingsService.Get<List<string>>(settingsResult.Data, TabOrderSettingKey);
                     var namesResult = settingsService.Get<Dictionary<string, string>>(settingsResult.Data, TabNamesSettingKey);
@@ -449,13 +450,13 @@ namespace BELBELIO.Views
                 return false;
             }
             var current = settingsService.GetSettings();
-            if (current.Status != BELBELIO.Core.Resources.Models.ResultStatus.Success || current.Data == null)
+            if (current.Status != ResultStatus.Success || current.Data == null)
             {
                 return false;
             }
             var currentNames = settingsService.Get<Dictionary<string, string>>(current.Data, TabNamesSettingKey);
-            if (currentNames.Status != BELBELIO.Core.Resources.Models.ResultStatus.Success &&
-                currentNames.Status != BELBELIO.Core.Resources.Models.ResultStatus.Missing)
+            if (currentNames.Status != ResultStatus.Success &&
+                currentNames.Status != ResultStatus.Missing)
             {
                 return false;
             }
@@ -481,14 +482,14 @@ namespace BELBELIO.Views
             }
             // Save runs only if Set succeeded.
             return settingsService.Set(current.Data, TabNamesSettingKey, names).Status ==
-                    BELBELIO.Core.Resources.Models.ResultStatus.Success &&
-                settingsService.Save(current.Data).Status == BELBELIO.Core.Resources.Models.ResultStatus.Success;
+                    ResultStatus.Success &&
+                settingsService.Save(current.Data).Status == ResultStatus.Success;
         }
 
         private bool SaveTabOrder()
         {
             var current = settingsService.GetSettings();
-            if (current.Status != BELBELIO.Core.Resources.Models.ResultStatus.Success || current.Data == null)
+            if (current.Status != ResultStatus.Success || current.Data == null)
             {
                 return false;
             }
@@ -497,8 +498,8 @@ namespace BELBELIO.Views
             // stored together.
             AppendTabOrder(PluginTabs, order);
             return settingsService.Set(current.Data, TabOrderSettingKey, order).Status ==
-                    BELBELIO.Core.Resources.Models.ResultStatus.Success &&
-                settingsService.Save(current.Data).Status == BELBELIO.Core.Resources.Models.ResultStatus.Success;
+                    ResultStatus.Success &&
+                settingsService.Save(current.Data).Status == ResultStatus.Success;
         }
 
         /// <summary>
